@@ -1,0 +1,8 @@
+namespace Cylafen.Core.Validation;
+
+public enum ValidationSeverity
+{
+    Info,
+    Warning,
+    Error,
+}

@@ -1,0 +1,3 @@
+namespace Cylafen.App.Ide;
+
+public enum ExplorerNodeKind { Project, Folder, Entity, Relationship, Screen, Component }

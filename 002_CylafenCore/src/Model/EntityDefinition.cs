@@ -22,7 +22,7 @@ public sealed class EntityDefinition
     [JsonIgnore]
     public AttributeDefinition? DisplayAttribute =>
         FindAttribute(DisplayAttributeId)
-        ?? Attributes.FirstOrDefault(a => a.Type is AttributeType.ShortText
+        ?? Attributes.FirstOrDefault(a => a.Type is AttributeType.Text
                                         or AttributeType.Email
                                         or AttributeType.Phone
                                         or AttributeType.Url);
@@ -57,7 +57,7 @@ public sealed class AttributeDefinition
         : Names.Snake(Name);
 
     [JsonIgnore]
-    public bool IsTextual => Type is AttributeType.ShortText
+    public bool IsTextual => Type is AttributeType.Text
         or AttributeType.Text
         or AttributeType.Email
         or AttributeType.Phone

@@ -176,13 +176,13 @@ public sealed class UpdateEntityOperation : ModelOperation
 
         if (Name != null)
         {
-            entity.Name = OperationHelpers.NormalizeNewEntityName(model, Name, excludingEntityId: entity.Id);
+            entity.Name = OperationHelpers.NormalizeNewEntityName(model, Name, excludedId: entity.Id);
         }
 
         var plural = PluralName != null ? OperationHelpers.NormalizePlural(PluralName, entity.Name) : entity.PluralName;
         if (PluralName != null)
         {
-            OperationHelpers.EnsureUniqueTable(model, plural, excludingEntityId: entity.Id);
+            OperationHelpers.EnsureUniqueTable(model, plural, excludedId: entity.Id);
             entity.PluralName = plural;
             if (string.IsNullOrWhiteSpace(entity.Screen.Title) || entity.Screen.Title == entity.Name + "s")
             {

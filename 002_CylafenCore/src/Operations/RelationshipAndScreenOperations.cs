@@ -74,7 +74,7 @@ public sealed class AddRelationshipOperation : ModelOperation
             Required = Required,
             OnDelete = OnDelete
         });
-        OperationHelpers.EnsureDisplayAttribute(source, force: true);
+        OperationHelpers.EnsureDisplayAttribute(source, onlyIfMissing: false);
     }
 }
 
@@ -157,7 +157,7 @@ public sealed class DeleteRelationshipOperation : ModelOperation
             if (source.DisplayAttributeId == attribute.Id)
             {
                 source.DisplayAttributeId = null;
-                OperationHelpers.EnsureDisplayAttribute(source, force: true);
+                OperationHelpers.EnsureDisplayAttribute(source, onlyIfMissing: false);
             }
         }
     }

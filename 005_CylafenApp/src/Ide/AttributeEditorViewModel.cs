@@ -42,7 +42,7 @@ public sealed class AttributeEditorViewModel : ObservableObject
 
         _name = attribute?.Name ?? "";
         _label = attribute?.Label ?? "";
-        _selectedType = AttributeTypeChoices.All.First(c => c.Value == (attribute?.Type ?? AttributeType.String));
+        _selectedType = AttributeTypeChoices.All.First(c => c.Value == (attribute?.Type ?? AttributeType.Text));
         _required = attribute?.Required ?? false;
         _unique = attribute?.Unique ?? false;
         _indexed = attribute?.Indexed ?? false;
@@ -165,21 +165,21 @@ public sealed class AttributeEditorViewModel : ObservableObject
         set => Set(ref _selectedReference, value);
     }
 
-    public bool ShowLength => SelectedType.Value is AttributeType.String or AttributeType.Email
-        or AttributeType.Password or AttributeType.Memo;
+    public bool ShowLength => SelectedType.Value is AttributeType.Text or AttributeType.Email
+        or AttributeType.LongText;
 
     public bool ShowNumeric => SelectedType.Value is AttributeType.Integer or AttributeType.Decimal;
 
     public bool ShowReference => SelectedType.Value is AttributeType.Reference;
 
-    public bool ShowOptions => SelectedType.Value is AttributeType.Options;
+    public bool ShowOptions => SelectedType.Value is AttributeType.Enum;
 
-    public bool ShowDefault => SelectedType.Value is not (AttributeType.Image or AttributeType.File
+    public bool ShowDefault => SelectedType.Value is not (AttributeType.File or AttributeType.File
         or AttributeType.Reference);
 
     public bool ShowUnique => SelectedType.Value is not AttributeType.File;
 
-    public bool ShowIndexed => SelectedType.Value is not AttributeType.Image;
+    public bool ShowIndexed => SelectedType.Value is not AttributeType.File;
 
     public string Error
     {

@@ -123,7 +123,7 @@ public sealed class EntityInspectorViewModel : ObservableObject
             return $"{attribute.Options.Count} opciones";
         }
 
-        if (attribute.Type == AttributeType.Choices)
+        if (attribute.Type == AttributeType.Enum)
         {
             return "sin opciones";
         }

@@ -9,7 +9,7 @@ namespace Cylafen.Tests;
 
 public class CoreTests
 {
-    private static List<ModelOperation> ClienteYPedido() =>
+    internal static List<ModelOperation> ClienteYPedido() =>
     [
         new AddEntityOperation { Id = "c", Name = "Cliente" },
         new AddAttributeOperation { EntityId = "c", Attribute = new AttributeDraft { Name = "nombre", Type = AttributeType.Text, Required = true } },

@@ -78,7 +78,7 @@ public class PhpAppTests : IDisposable
         return process;
     }
 
-    private static string Csrf(string html) => Regex.Match(html, "name=\"_csrf\" value=\"([a-f0-9]+)\"").Groups[1].Value;
+    internal static string Csrf(string html) => Regex.Match(html, "name=\"_csrf\" value=\"([a-f0-9]+)\"").Groups[1].Value;
 
     [Fact]
     public async Task SqliteAppInstallsServesAndSavesThroughItsForms()

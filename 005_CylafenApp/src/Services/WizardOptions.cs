@@ -10,3 +10,5 @@ public sealed record EntityOption(string Id, string Label)
 {
     public override string ToString() => Label;
 }
+
+public sealed record RelationshipDraft(string SourceEntityId, string TargetEntityId, string? Name, bool Required, OnDeleteBehavior OnDelete);

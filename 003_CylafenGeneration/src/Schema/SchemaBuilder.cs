@@ -101,7 +101,8 @@ public sealed class SchemaBuilder(ISqlDialect dialect)
     {
         if (string.IsNullOrWhiteSpace(attribute.DefaultValue) || attribute.Type is AttributeType.LongText or AttributeType.Json)
             return null;
-        if (attribute.Type != AttributeType.Boolean) return attribute.DefaultValue.Trim();
-        return attribute.DefaultValue.Trim() is "1" || attribute.DefaultValue.Trim().Equals("true", StringComparison.OrdinalIgnoreCase) ? "1" : "0";
+        var value = attribute.DefaultValue.Trim();
+        if (attribute.Type != AttributeType.Boolean) return value;
+        return value == "1" || value.Equals("true", StringComparison.OrdinalIgnoreCase) ? "1" : "0";
     }
 }

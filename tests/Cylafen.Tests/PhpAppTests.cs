@@ -18,7 +18,11 @@ public class PhpAppTests : IDisposable
 
     public void Dispose()
     {
-        foreach (var process in _processes) process.Kill(true);
+        foreach (var process in _processes)
+        {
+            process.Kill(true);
+            process.WaitForExit();
+        }
         Directory.Delete(_root, true);
     }
 

@@ -162,6 +162,14 @@ public class CoreTests
         Assert.Equal("ClienteFinales", engine.Model.FindEntityByName("ClienteFinal")!.PluralName);
         Run("elimina entidad ClienteFinal");
         Assert.DoesNotContain(engine.Model.FindEntityByName("Pedido")!.Attributes, a => a.Type == AttributeType.Reference);
+        Run("crea entidad Curso con titulo texto, modalidad opciones (Presencial, Online)");
+        Run("añade campo nivel opciones (Inicial, Avanzado) a Curso");
+        var curso = engine.Model.FindEntityByName("Curso")!;
+        Assert.Equal(["titulo", "modalidad", "nivel"], curso.Attributes.Select(a => a.Name));
+        Assert.Equal([AttributeType.Text, AttributeType.Enum, AttributeType.Enum], curso.Attributes.Select(a => a.Type));
+        Assert.Equal(["Presencial", "Online", "Inicial", "Avanzado"], curso.Attributes.SelectMany(a => a.Options));
+        Run("añade campo curso referencia a Curso en Pedido");
+        Assert.Equal(curso.Id, engine.Model.FindEntityByName("Pedido")!.FindAttributeByName("curso")!.ReferenceEntityId);
         Run("cambia la base de datos a mariadb");
         Assert.Equal(DatabaseEngine.MariaDb, engine.Model.Database.Engine);
 
@@ -171,6 +179,21 @@ public class CoreTests
             Assert.False(help.IsCommand);
             Assert.Contains("relaciona Pedido con Cliente", help.Message);
         }
+    }
+
+    [Fact]
+    public void AnUntouchedScreenTitleFollowsThePreviousPlural()
+    {
+        var engine = EngineWith([new AddEntityOperation { Id = "s", Name = "Sucursal" }, new AddEntityOperation { Id = "a", Name = "Autor" }]);
+        Assert.True(engine.ExecuteBatch(
+        [
+            new UpdateEntityOperation { EntityId = "s", PluralName = "Sedes" },
+            new UpdateScreenOperation { EntityId = "a", Title = "Plumas" },
+            new UpdateEntityOperation { EntityId = "a", Name = "Escritor", PluralName = "Escritores" }
+        ], OperationSource.User).Success);
+
+        Assert.Equal("Sedes", engine.Model.FindEntity("s")!.Screen.Title);
+        Assert.Equal("Plumas", engine.Model.FindEntity("a")!.Screen.Title);
     }
 
     [Fact]

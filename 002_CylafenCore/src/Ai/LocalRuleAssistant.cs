@@ -109,7 +109,7 @@ public sealed class LocalRuleAssistant : IAssistantProvider
     private static bool TryParseAddField(string text, ApplicationModel model, out AssistantProposal proposal)
     {
         proposal = new AssistantProposal();
-        var match = Regex.Match(text, @"^(?:anadir|anade|agregar|agrega|crear|crea)\s+(?:el\s+|un\s+)?campo\s+(?<field>.+?)\s+(?:a|en)\s+(?<entity>[A-Za-z0-9_ ]+)$", RegexOptions.IgnoreCase);
+        var match = Regex.Match(text, @"^(?:anadir|anade|agregar|agrega|crear|crea)\s+(?:el\s+|un\s+)?campo\s+(?<field>.+)\s+(?:a|en)\s+(?<entity>[A-Za-z0-9_ ]+)$", RegexOptions.IgnoreCase);
         if (!match.Success) return false;
 
         var entity = model.FindEntityByName(Names.Pascal(match.Groups["entity"].Value));
@@ -230,7 +230,7 @@ public sealed class LocalRuleAssistant : IAssistantProvider
 
     private static IEnumerable<string> SplitFields(string value)
     {
-        return value.Split([',', ';'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        return Regex.Split(value, @"[,;](?![^(]*\))").Select(field => field.Trim()).Where(field => field.Length > 0);
     }
 
     /// <summary>Interpreta «nombre texto obligatorio, único, longitud 80, opciones (A, B), por defecto 0, referencia a Cliente».</summary>
@@ -286,7 +286,7 @@ public sealed class LocalRuleAssistant : IAssistantProvider
         var fieldLabel = tokens[0];
         var typePhrase = string.Join(' ', tokens.Skip(1)).Trim();
 
-        var type = AttributeType.Text;
+        var type = optionsMatch.Success ? AttributeType.Enum : AttributeType.Text;
         if (referenceName is not null)
         {
             var referenced = model.FindEntityByName(Names.Pascal(referenceName));

@@ -58,7 +58,7 @@ public sealed class AttributeDefinition
 
     [JsonIgnore]
     public bool IsTextual => Type is AttributeType.Text
-        or AttributeType.Text
+        or AttributeType.LongText
         or AttributeType.Email
         or AttributeType.Phone
         or AttributeType.Url;

@@ -183,11 +183,11 @@ public sealed class UpdateEntityOperation : ModelOperation
         if (PluralName != null)
         {
             OperationHelpers.EnsureUniqueTable(model, plural, excludedId: entity.Id);
-            entity.PluralName = plural;
-            if (string.IsNullOrWhiteSpace(entity.Screen.Title) || entity.Screen.Title == entity.Name + "s")
+            if (string.IsNullOrWhiteSpace(entity.Screen.Title) || entity.Screen.Title == entity.PluralName)
             {
                 entity.Screen.Title = plural;
             }
+            entity.PluralName = plural;
         }
 
         if (Description != null)

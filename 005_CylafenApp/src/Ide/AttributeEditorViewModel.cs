@@ -174,8 +174,7 @@ public sealed class AttributeEditorViewModel : ObservableObject
 
     public bool ShowOptions => SelectedType.Value is AttributeType.Enum;
 
-    public bool ShowDefault => SelectedType.Value is not (AttributeType.File or AttributeType.File
-        or AttributeType.Reference);
+    public bool ShowDefault => SelectedType.Value is not (AttributeType.File or AttributeType.Reference);
 
     public bool ShowUnique => SelectedType.Value is not AttributeType.File;
 

@@ -4,5 +4,7 @@
         <a class="tile" href="<?= Ui::e(Ui::url($route)) ?>"><strong><?= (int)$counts[$route] ?></strong> <?= Ui::e($entity['plural']) ?></a>
     <?php endforeach; ?>
 </div>
-<h2>Actividad reciente</h2>
-<?php require __DIR__ . '/activity.php'; ?>
+<?php if ($auth->can('activity')): ?>
+    <h2>Actividad reciente</h2>
+    <?php require __DIR__ . '/activity.php'; ?>
+<?php endif; ?>

@@ -73,22 +73,29 @@ public sealed class PhpPreviewServer : IDisposable
         var preview = new PhpPreviewServer(server, port, directory,
             string.IsNullOrWhiteSpace(model.Generation.AdminEmail) ? "admin@example.com" : model.Generation.AdminEmail, password, report.Summary);
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
-        for (var attempt = 0; attempt < 100; attempt++)
+        try
         {
-            if (server.HasExited)
-                throw new InvalidOperationException("El servidor PHP terminó al arrancar.");
-            try
+            for (var attempt = 0; attempt < 100; attempt++)
             {
-                await http.GetAsync(preview.Url, cancellationToken);
-                return preview;
+                if (server.HasExited)
+                    throw new InvalidOperationException("El servidor PHP terminó al arrancar.");
+                try
+                {
+                    await http.GetAsync(preview.Url, cancellationToken);
+                    return preview;
+                }
+                catch (Exception e) when (e is HttpRequestException or TaskCanceledException && !cancellationToken.IsCancellationRequested)
+                {
+                    await Task.Delay(100, cancellationToken);
+                }
             }
-            catch (HttpRequestException)
-            {
-                await Task.Delay(100, cancellationToken);
-            }
+            throw new TimeoutException("El servidor PHP de la vista previa no respondió.");
         }
-        preview.Dispose();
-        throw new TimeoutException("El servidor PHP de la vista previa no respondió.");
+        catch
+        {
+            preview.Dispose();
+            throw;
+        }
     }
 
     private static Process Php(string directory, string arguments)

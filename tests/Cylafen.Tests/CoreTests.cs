@@ -168,8 +168,11 @@ public class CoreTests
         Assert.Equal(["titulo", "modalidad", "nivel"], curso.Attributes.Select(a => a.Name));
         Assert.Equal([AttributeType.Text, AttributeType.Enum, AttributeType.Enum], curso.Attributes.Select(a => a.Type));
         Assert.Equal(["Presencial", "Online", "Inicial", "Avanzado"], curso.Attributes.SelectMany(a => a.Options));
-        Run("añade campo curso referencia a Curso en Pedido");
-        Assert.Equal(curso.Id, engine.Model.FindEntityByName("Pedido")!.FindAttributeByName("curso")!.ReferenceEntityId);
+        Run("añade campo curso referencia a Curso obligatorio en Pedido");
+        Run("añade campo estado texto por defecto abierto único a Pedido");
+        var pedido = engine.Model.FindEntityByName("Pedido")!;
+        Assert.Equal((curso.Id, true), (pedido.FindAttributeByName("curso")!.ReferenceEntityId, pedido.FindAttributeByName("curso")!.Required));
+        Assert.Equal(("abierto", true), (pedido.FindAttributeByName("estado")!.DefaultValue, pedido.FindAttributeByName("estado")!.Unique));
         Run("cambia la base de datos a mariadb");
         Assert.Equal(DatabaseEngine.MariaDb, engine.Model.Database.Engine);
 

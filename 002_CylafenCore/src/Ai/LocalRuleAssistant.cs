@@ -233,6 +233,9 @@ public sealed class LocalRuleAssistant : IAssistantProvider
         return Regex.Split(value, @"[,;](?![^(]*\))").Select(field => field.Trim()).Where(field => field.Length > 0);
     }
 
+    /// <summary>Fin de un valor libre: el siguiente modificador del campo o el final.</summary>
+    private const string ModifierAhead = @"(?=\s+(?:obligatori[oa]|requerid[oa]|unic[oa]|indexado|indice|longitud|max(?:imo)?|por defecto|default|opciones?)\b|$)";
+
     /// <summary>Interpreta «nombre texto obligatorio, único, longitud 80, opciones (A, B), por defecto 0, referencia a Cliente».</summary>
     private static AttributeDraft? ParseField(string raw, ApplicationModel model, List<string> notes)
     {
@@ -240,7 +243,7 @@ public sealed class LocalRuleAssistant : IAssistantProvider
         if (rest.Length == 0) return null;
 
         string? referenceName = null;
-        var referenceMatch = Regex.Match(rest, @"(?:referencia|ref)\s+a\s+(?<target>[A-Za-z0-9_ ]+)", RegexOptions.IgnoreCase);
+        var referenceMatch = Regex.Match(rest, @"(?:referencia|ref)\s+a\s+(?<target>[A-Za-z0-9_ ]+?)" + ModifierAhead, RegexOptions.IgnoreCase);
         if (referenceMatch.Success)
         {
             referenceName = referenceMatch.Groups["target"].Value.Trim();
@@ -248,7 +251,7 @@ public sealed class LocalRuleAssistant : IAssistantProvider
         }
 
         string? defaultValue = null;
-        var defaultMatch = Regex.Match(rest, @"(?:por defecto|default)\s+(?<value>[^,;]+)", RegexOptions.IgnoreCase);
+        var defaultMatch = Regex.Match(rest, @"(?:por defecto|default)\s+(?<value>[^,;]+?)" + ModifierAhead, RegexOptions.IgnoreCase);
         if (defaultMatch.Success)
         {
             defaultValue = defaultMatch.Groups["value"].Value.Trim();

@@ -43,7 +43,7 @@ public sealed class GenerationRequest
 {
     /// <summary>Carpeta donde se escribe el proyecto generado.</summary>
     public required string OutputDirectory { get; init; }
-    /// <summary>Si es true, solo se calcula el reporte sin tocar disco.</summary>
+    /// <summary>Si es true, se genera una copia para la vista previa (el generador PHP la fuerza a SQLite).</summary>
     public bool Preview { get; init; }
 }
 
@@ -209,6 +209,9 @@ public sealed class GenerationEngine
             catch (Exception ex)
             {
                 report.Errors.Add($"{file.Path}: {ex.Message}");
+                // No se escribió: el estado confirmado sigue siendo el anterior.
+                if (previous is not null && previous.Files.TryGetValue(file.Path, out var confirmed)) newHashes[file.Path] = confirmed;
+                else newHashes.Remove(file.Path);
             }
         }
 
@@ -288,7 +291,7 @@ public sealed class GenerationEngine
         foreach (var (path, recordedHash) in previous.Files.OrderBy(p => p.Key, StringComparer.Ordinal))
         {
             if (current.ContainsKey(path)) continue;     // Sigue siendo generado: ya se procesó.
-            if (IsUserOwnedPath(path)) continue;         // Pertenece al usuario, jamás se borra.
+            if (IsUserOwnedPath(path) || previous.UserOwned.Contains(path)) continue; // Pertenece al usuario, jamás se borra.
 
             string absolute;
             try { absolute = CombineSafe(output, path); }

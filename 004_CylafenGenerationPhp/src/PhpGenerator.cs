@@ -462,7 +462,7 @@ public sealed class PhpGenerator : IGenerator
         sb.AppendLine("   export CYLAFEN_ADMIN_PASSWORD=\"una-clave-larga-y-unica\"");
         sb.AppendLine("   ```");
         sb.AppendLine();
-        sb.AppendLine($"   Si no se define, se usa `admin123` (cámbiala al entrar). Correo inicial: `{model.Generation.AdminEmail}`.");
+        sb.AppendLine($"   Si no se define, se usa `admin123` (cámbiala al entrar). Correo inicial: `{(string.IsNullOrWhiteSpace(model.Generation.AdminEmail) ? "admin@example.com" : model.Generation.AdminEmail)}`.");
         sb.AppendLine();
         sb.AppendLine("3. Arranca la aplicación:");
         sb.AppendLine();
@@ -474,7 +474,7 @@ public sealed class PhpGenerator : IGenerator
         sb.AppendLine();
         if (engine != DatabaseEngine.Sqlite)
         {
-            sb.AppendLine($"   Conexión configurada en `app/config.php`: `{dbName}` en `{model.Database.Host}:{model.Database.Port}`. La contraseña **no** se guarda en el archivo.");
+            sb.AppendLine($"   Conexión configurada en `app/config.php`: `{dbName}` en `{(string.IsNullOrWhiteSpace(model.Database.Host) ? "127.0.0.1" : model.Database.Host)}:{model.Database.Port}`. La contraseña **no** se guarda en el archivo.");
             sb.AppendLine();
         }
 

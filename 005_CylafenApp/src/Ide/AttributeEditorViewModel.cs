@@ -102,6 +102,7 @@ public sealed class AttributeEditorViewModel : ObservableObject
             Raise(nameof(ShowDefault));
             Raise(nameof(ShowUnique));
             Raise(nameof(ShowIndexed));
+            if (!ShowUnique) Unique = false;
         }
     }
 

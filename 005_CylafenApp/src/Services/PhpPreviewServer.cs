@@ -52,9 +52,10 @@ public sealed class PhpPreviewServer : IDisposable
         var database = Path.Combine(directory, "storage", "preview.sqlite");
         if (File.Exists(database)) File.Delete(database);
         var password = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
-        var migrate = Php(directory, "bin/migrate.php");
+        using var migrate = Php(directory, "bin/migrate.php");
         migrate.StartInfo.Environment["CYLAFEN_ADMIN_PASSWORD"] = password;
         migrate.Start();
+        using var killOnCancel = cancellationToken.Register(() => migrate.Kill(true));
         var errors = migrate.StandardError.ReadToEndAsync(cancellationToken);
         await migrate.StandardOutput.ReadToEndAsync(cancellationToken);
         await migrate.WaitForExitAsync(cancellationToken);

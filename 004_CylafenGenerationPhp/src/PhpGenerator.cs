@@ -144,6 +144,13 @@ public sealed class PhpGenerator : IGenerator
         }
     }
 
+    /// <summary>Correo del administrador inicial, con el mismo respaldo que escribe config.php.</summary>
+    public static string AdminEmail(ApplicationModel model) =>
+        string.IsNullOrWhiteSpace(model.Generation.AdminEmail) ? "admin@example.com" : model.Generation.AdminEmail;
+
+    private static string DatabaseHost(ApplicationModel model) =>
+        string.IsNullOrWhiteSpace(model.Database.Host) ? "127.0.0.1" : model.Database.Host;
+
     private static string BuildConfig(ApplicationModel model, DatabaseEngine engine, bool preview)
     {
         string engineString = engine.ToString().ToLowerInvariant();
@@ -159,7 +166,7 @@ public sealed class PhpGenerator : IGenerator
         else
         {
             dbOptions
-                .Add("host", string.IsNullOrWhiteSpace(model.Database.Host) ? "127.0.0.1" : model.Database.Host)
+                .Add("host", DatabaseHost(model))
                 .Add("port", model.Database.Port)
                 .Add("database", model.Database.DefaultDatabaseName(model.Name))
                 .Add("user", model.Database.User);
@@ -188,7 +195,7 @@ public sealed class PhpGenerator : IGenerator
             .Add("db", dbOptions)
             .Add("admin", new PhpArray()
                 .Add("name", "Administrador")
-                .Add("email", string.IsNullOrWhiteSpace(model.Generation.AdminEmail) ? "admin@example.com" : model.Generation.AdminEmail))
+                .Add("email", AdminEmail(model)))
             .Add("role_capabilities", roleCapabilities)
             .Add("entities", entities);
 
@@ -462,7 +469,7 @@ public sealed class PhpGenerator : IGenerator
         sb.AppendLine("   export CYLAFEN_ADMIN_PASSWORD=\"una-clave-larga-y-unica\"");
         sb.AppendLine("   ```");
         sb.AppendLine();
-        sb.AppendLine($"   Si no se define, se usa `admin123` (cámbiala al entrar). Correo inicial: `{(string.IsNullOrWhiteSpace(model.Generation.AdminEmail) ? "admin@example.com" : model.Generation.AdminEmail)}`.");
+        sb.AppendLine($"   Si no se define, se usa `admin123` (cámbiala al entrar). Correo inicial: `{AdminEmail(model)}`.");
         sb.AppendLine();
         sb.AppendLine("3. Arranca la aplicación:");
         sb.AppendLine();
@@ -474,7 +481,7 @@ public sealed class PhpGenerator : IGenerator
         sb.AppendLine();
         if (engine != DatabaseEngine.Sqlite)
         {
-            sb.AppendLine($"   Conexión configurada en `app/config.php`: `{dbName}` en `{(string.IsNullOrWhiteSpace(model.Database.Host) ? "127.0.0.1" : model.Database.Host)}:{model.Database.Port}`. La contraseña **no** se guarda en el archivo.");
+            sb.AppendLine($"   Conexión configurada en `app/config.php`: `{dbName}` en `{DatabaseHost(model)}:{model.Database.Port}`. La contraseña **no** se guarda en el archivo.");
             sb.AppendLine();
         }
 

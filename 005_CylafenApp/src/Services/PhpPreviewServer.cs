@@ -72,7 +72,7 @@ public sealed class PhpPreviewServer : IDisposable
         server.BeginOutputReadLine();
         server.BeginErrorReadLine();
         var preview = new PhpPreviewServer(server, port, directory,
-            string.IsNullOrWhiteSpace(model.Generation.AdminEmail) ? "admin@example.com" : model.Generation.AdminEmail, password, report.Summary);
+            PhpGenerator.AdminEmail(model), password, report.Summary);
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
         try
         {

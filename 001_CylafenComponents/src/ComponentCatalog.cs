@@ -5,7 +5,7 @@ using Cylafen.Core.Serialization;
 
 namespace Cylafen.Components;
 
-/// <summary>Catálogo cerrado y versionado (concepto 5.5).</summary>
+/// <summary>Catálogo cerrado y versionado.</summary>
 public sealed class ComponentCatalog
 {
 	public static ComponentCatalog LoadEmbedded()

@@ -6,7 +6,7 @@ namespace Cylafen.Components;
 /// <summary>
 /// Entidades propuestas por un componente. Son datos del catálogo, no modelo
 /// definitivo: el Agente las revisa y la aplicación crea entidades y campos
-/// reales mediante operaciones auditables (5.5, 9.8).
+/// reales mediante operaciones auditables.
 /// </summary>
 public sealed class BlueprintEntity
 {
@@ -29,7 +29,7 @@ public sealed class ComponentInstantiationResult
 /// <summary>
 /// Convierte un componente del catálogo en operaciones de modelo. Resuelve
 /// dependencias en orden seguro y reutiliza entidades ya existentes en lugar
-/// de duplicarlas (guía general §5: evitar duplicidad).
+/// de duplicarlas.
 /// </summary>
 public sealed class ComponentInstantiator
 {

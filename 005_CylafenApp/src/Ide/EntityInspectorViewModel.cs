@@ -8,7 +8,7 @@ using Cylafen.Core.Validation;
 
 namespace Cylafen.App.Ide;
 
-/// <summary>Propiedades de una entidad y vistazo de lo que genera. (MS-04/MS-07/MS-08/RS-04)</summary>
+/// <summary>Propiedades de una entidad y vistazo de lo que genera.</summary>
 public sealed class EntityInspectorViewModel : ObservableObject
 {
     private readonly IdeViewModel _ide;
@@ -51,10 +51,10 @@ public sealed class EntityInspectorViewModel : ObservableObject
         OpenDesignerCommand = new RelayCommand(() => ide.ShowDesigner());
     }
 
-    /// <summary>Íconos disponibles. (D17/RS-versión-08)</summary>
+    /// <summary>Íconos disponibles.</summary>
     public IReadOnlyList<IconOption> Icons => AvailableIcons;
 
-    /// <summary>Opciones para el atributo visible en las tarjetas (D22).</summary>
+    /// <summary>Opciones para el atributo visible en las tarjetas.</summary>
     public IReadOnlyList<DisplayChoice> DisplayChoices { get; }
     public DisplayChoice SelectedDisplay { get; set; }
 
@@ -62,7 +62,7 @@ public sealed class EntityInspectorViewModel : ObservableObject
     public string PluralName { get; set; }
     public string Description { get; set; }
 
-    /// <summary>Lista de íconos disponibles (D17).</summary>
+    /// <summary>Lista de íconos disponibles.</summary>
     public static IReadOnlyList<IconOption> IconChoices => AvailableIcons;
 
     /// <summary>Ícono elegido (editable).</summary>
@@ -109,7 +109,7 @@ public sealed class EntityInspectorViewModel : ObservableObject
         }
     }
 
-    /// <summary>Notas informativas de un atributo: referencias y convenciones. (MS-04)</summary>
+    /// <summary>Notas informativas de un atributo: referencias y convenciones.</summary>
     private static string Notes(AttributeDefinition attribute, EntityDefinition entity, IdeViewModel ide)
     {
         if (attribute.Type == AttributeType.Reference)
@@ -136,7 +136,7 @@ public sealed class EntityInspectorViewModel : ObservableObject
         return entity.DisplayAttributeId == attribute.Id ? "atributo visible" : "";
     }
 
-    /// <summary>Galería de íconos (RS-versión-08): clave estable, nombre y glifo.</summary>
+    /// <summary>Galería de íconos: clave estable, nombre y glifo.</summary>
     private static readonly IReadOnlyList<IconOption> AvailableIcons = new[]
     {
         new IconOption("table", "Tabla", "\uE8EF"),

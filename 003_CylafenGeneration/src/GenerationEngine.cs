@@ -19,11 +19,11 @@ public sealed class GeneratedFile
 
 /// <summary>
 /// Un generador traduce un modelo validado en archivos de código. El motor es genérico:
-/// cada generador (Laravel hoy, otros mañana) es un plugin que implementa esta interfaz.
+/// cada generador (PHP hoy, otros mañana) es un plugin que implementa esta interfaz.
 /// </summary>
 public interface IGenerator
 {
-    /// <summary>Identificador estable del generador (p. ej. «laravel»).</summary>
+    /// <summary>Identificador estable del generador (p. ej. «php»).</summary>
     string Id { get; }
     /// <summary>Nombre para mostrar en la interfaz.</summary>
     string DisplayName { get; }

@@ -90,7 +90,7 @@ public sealed class SetDatabaseOperation : ModelOperation
     }
 }
 
-/// <summary>Updates the ASP.NET generation options. Only fields that are set are touched.</summary>
+/// <summary>Updates the generation options. Only fields that are set are touched.</summary>
 public sealed class SetGenerationSettingsOperation : ModelOperation
 {
     public string? Namespace { get; set; }

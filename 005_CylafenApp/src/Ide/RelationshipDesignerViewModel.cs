@@ -5,7 +5,7 @@ using Cylafen.Core.Validation;
 
 namespace Cylafen.App.Ide;
 
-/// <summary>Visor y editor de una relación entre entidades: sus propiedades y dónde aparece en la CRM.</summary>
+/// <summary>Visor y editor de una relación entre entidades: sus propiedades y dónde aparece en la aplicación generada.</summary>
 public sealed class RelationshipDesignerViewModel : ObservableObject
 {
     private readonly IdeViewModel _ide;

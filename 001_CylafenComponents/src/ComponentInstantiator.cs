@@ -125,8 +125,7 @@ public sealed class ComponentInstantiator
 					continue;
 				}
 
-				var id = CylafenIds.New();
-				nameToId[bp.Name] = id;
+				nameToId[bp.Name] = CylafenIds.New();
 				blueprints.Add(bp);
 			}
 		}

@@ -213,7 +213,7 @@ public sealed class LocalRuleAssistant : IAssistantProvider
         proposal = new AssistantProposal();
         if (!Regex.IsMatch(text, @"(base de datos|persistencia|motor)", RegexOptions.IgnoreCase)) return false;
 
-        var engine = Regex.Match(text, "sqlite", RegexOptions.IgnoreCase).Success
+        var engine = Regex.IsMatch(text, "sqlite", RegexOptions.IgnoreCase)
             ? DatabaseEngine.Sqlite
             : Regex.IsMatch(text, "mariadb", RegexOptions.IgnoreCase)
                 ? DatabaseEngine.MariaDb
@@ -316,7 +316,7 @@ public sealed class LocalRuleAssistant : IAssistantProvider
 
         if (type == AttributeType.Enum && options.Count == 0)
         {
-            options = new List<string>([ "Opción A", "Opción B" ]);
+            options = ["Opción A", "Opción B"];
             notes.Add($"El campo {fieldLabel} no indicó opciones; se proponen dos de ejemplo.");
         }
 

@@ -106,7 +106,7 @@ public sealed class RecordComponentOperation : ModelOperation
             throw new DomainOperationException("OP-COMPONENT-ID", "El componente necesita un identificador.");
         }
 
-        if (!model.Components.Contains(id, System.StringComparer.OrdinalIgnoreCase))
+        if (!model.Components.Contains(id, StringComparer.OrdinalIgnoreCase))
         {
             model.Components.Add(id);
         }
@@ -133,7 +133,7 @@ public sealed class AddEntityOperation : ModelOperation
         var plural = OperationHelpers.NormalizePlural(PluralName, name);
         OperationHelpers.EnsureUniqueTable(model, plural);
 
-        var id = string.IsNullOrWhiteSpace(Id) ? CylafenIds.New() : Id!.Trim();
+        var id = string.IsNullOrWhiteSpace(Id) ? CylafenIds.New() : Id.Trim();
         if (model.Entities.Any(e => e.Id == id))
         {
             throw new DomainOperationException("OP-ENTITY-ID", "El identificador de la nueva entidad ya está en uso.");
@@ -145,7 +145,7 @@ public sealed class AddEntityOperation : ModelOperation
             Name = name,
             PluralName = plural,
             Description = Description?.Trim() ?? "",
-            Icon = string.IsNullOrWhiteSpace(Icon) ? "table" : Icon!.Trim(),
+            Icon = string.IsNullOrWhiteSpace(Icon) ? "table" : Icon.Trim(),
             Screen = new ScreenDefinition { Title = plural, PageSize = model.Generation.DefaultPageSize }
         };
         model.Entities.Add(entity);

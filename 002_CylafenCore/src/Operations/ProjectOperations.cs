@@ -15,9 +15,9 @@ public sealed class SetProjectInfoOperation : ModelOperation
     public override string Describe(ApplicationModel model)
     {
         var parts = new List<string>();
-        if (!string.IsNullOrWhiteSpace(Name)) parts.Add($"nombre «{Name!.Trim()}»");
+        if (!string.IsNullOrWhiteSpace(Name)) parts.Add($"nombre «{Name.Trim()}»");
         if (Description is not null) parts.Add("descripción");
-        if (!string.IsNullOrWhiteSpace(Version)) parts.Add($"versión {Version!.Trim()}");
+        if (!string.IsNullOrWhiteSpace(Version)) parts.Add($"versión {Version.Trim()}");
         return parts.Count == 0 ? "Sin cambios de proyecto" : "Actualizar proyecto: " + string.Join(", ", parts);
     }
 
@@ -81,10 +81,6 @@ public sealed class SetDatabaseOperation : ModelOperation
         if (Engine == DatabaseEngine.Sqlite)
         {
             model.Database.Host = "127.0.0.1";
-            model.Database.Port = 3306;
-        }
-        else if (Port is null && model.Database.Port == 3306)
-        {
             model.Database.Port = 3306;
         }
     }

@@ -57,7 +57,7 @@ public sealed class AddRelationshipOperation : ModelOperation
         {
             Id = attributeId,
             Name = attributeName,
-            Label = string.IsNullOrWhiteSpace(Name) ? target.Name : Names.Humanize(Name!),
+            Label = string.IsNullOrWhiteSpace(Name) ? target.Name : Names.Humanize(Name),
             Type = AttributeType.Reference,
             ReferenceEntityId = target.Id,
             Required = Required

@@ -9,7 +9,7 @@ namespace Cylafen.App.Ide;
 /// Un campo de la entidad en el editor de la pantalla: si aparece en el listado, en el formulario y
 /// en la búsqueda.
 /// </summary>
-public sealed class ScreenFieldViewModel : Infrastructure.ObservableObject
+public sealed class ScreenFieldViewModel : ObservableObject
 {
     private bool _inList, _inForm, _inSearch;
 
@@ -78,7 +78,7 @@ public sealed class PreviewRow
 /// columnas del listado se reflejan antes de aplicar los cambios para validar la decisión sin salir
 /// del diseñador.
 /// </summary>
-public sealed class ScreenDesignerViewModel : Infrastructure.ObservableObject
+public sealed class ScreenDesignerViewModel : ObservableObject
 {
     private readonly IdeViewModel _ide;
     private readonly EntityDefinition _entity;

@@ -139,7 +139,7 @@ public sealed class EntityInspectorViewModel : ObservableObject
     /// <summary>Galería de íconos: clave estable, nombre y glifo.</summary>
     private static readonly IReadOnlyList<IconOption> AvailableIcons = new[]
     {
-        new IconOption("table", "Tabla", "\uE8EF"),
+        new IconOption("table", "Tabla", IconGlyphs.ForEntity("table")),
         new IconOption("list", "Lista", IconGlyphs.ForEntity("list")),
         new IconOption("users", "Personas", IconGlyphs.ForEntity("users")),
         new IconOption("bag", "Bolsa", IconGlyphs.ForEntity("bag")),

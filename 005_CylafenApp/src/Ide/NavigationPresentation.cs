@@ -47,7 +47,7 @@ public static class IconGlyphs
     public static string ForEntity(string? icon) =>
         icon is not null && Entities.TryGetValue(icon, out var glyph) ? glyph : Entity;
 
-    private static readonly global::System.Collections.Generic.Dictionary<string, string> Entities = new(global::System.StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, string> Entities = new(StringComparer.OrdinalIgnoreCase)
     {
         ["table"] = "\uE8EF",
         ["list"] = "\uE8FD",

@@ -196,7 +196,6 @@ public sealed class GenerationEngine
         foreach (var file in files.Values.OrderBy(f => f.Path, StringComparer.Ordinal))
         {
             string hash = Hash(NormalizeContent(file.Content));
-            newHashes[file.Path] = hash;
             if (file.UserOwned) newUserOwned.Add(file.Path);
 
             try
@@ -204,6 +203,7 @@ public sealed class GenerationEngine
                 string target = CombineSafe(output, file.Path);
                 string proposed = target + ProposedSuffix;
                 var status = Resolve(file, target, proposed, hash, previous, report);
+                newHashes[file.Path] = hash;
                 report.Files.Add(new GeneratedFileResult(file.Path, status, hash));
             }
             catch (Exception ex)
@@ -211,7 +211,6 @@ public sealed class GenerationEngine
                 report.Errors.Add($"{file.Path}: {ex.Message}");
                 // No se escribió: el estado confirmado sigue siendo el anterior.
                 if (previous is not null && previous.Files.TryGetValue(file.Path, out var confirmed)) newHashes[file.Path] = confirmed;
-                else newHashes.Remove(file.Path);
             }
         }
 

@@ -35,7 +35,7 @@ public sealed class EntityDesignerViewModel : ObservableObject
         var display = entity.DisplayAttribute;
         DisplaySummary = display is null
             ? "Visible en listados: automático"
-            : "Visible en listados: " + (string.IsNullOrWhiteSpace(display.Label) ? Core.Names.Humanize(display.Name) : display.Label);
+            : "Visible en listados: " + Fields.First(f => f.Id == display.Id).Label;
 
         NewAttributeCommand = new RelayCommand(StartNewAttribute);
         DeleteAttributeCommand = new RelayCommand(DeleteSelected, () => _selectedField is not null);
